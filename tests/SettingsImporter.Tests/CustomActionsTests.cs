@@ -91,6 +91,8 @@ namespace SettingsImporter.Tests
             Assert.Equal("false", session["AZURE_INSTALL_PROP"]);
             Assert.Equal("false", session["ADV_DB_OPT_PROP"]);
             Assert.Equal("", session["AD_PW_PROP"]);
+            Assert.Equal("", Import()["AD_SERVER_PROP"]);
+            Assert.Equal("Chime", Import("adpath", "dc01")["SQL_INITAL_CAT_PROP"]);
         }
     }
 }

@@ -30,10 +30,10 @@ namespace SettingsImporter
                 StringDictionary settings = ReadAppSettings(tempPath);
 
                 session.Log("Getting AD Info");
-                String adpath = settings["adpath"];
+                String adpath = settings["adpath"] ?? "";
                 string[] foundADServer = adpath.Split('/');                
 
-                session["AD_SERVER_PROP"] = foundADServer[2];
+                session["AD_SERVER_PROP"] = foundADServer.Length > 2 ? foundADServer[2] : "";
                 session["AD_USER_PROP"] = settings["aduser"];
                 session["AD_PW_PROP"] = DecryptPW(settings["adpassword"]);
 
