@@ -23,11 +23,11 @@ namespace SettingsImporter
         {
             session.Log("Begin GetSettingsInfo");
 
-            string tempPath = System.IO.Path.Combine(session["APPDIR"], "settings.xml");
+            string settingsPath = System.IO.Path.Combine(session["APPDIR"], "settings.xml");
 
-            if (File.Exists(tempPath))
+            if (File.Exists(settingsPath))
             {
-                StringDictionary settings = ReadAppSettings(tempPath);
+                StringDictionary settings = ReadAppSettings(settingsPath);
 
                 session.Log("Getting AD Info");
                 String adpath = settings["adpath"] ?? "";
