@@ -174,9 +174,7 @@ namespace SettingsImporter
         {
             if (string.IsNullOrEmpty(connString)) { return new SqlConnectionStringBuilder(); }
 
-            string connectionString = connString;
-            var connection = new SqlConnectionStringBuilder(connectionString);
-            return connection;
+            return new SqlConnectionStringBuilder(connString);
         }
 
     }
